@@ -14,7 +14,7 @@ namespace TMPro
     public class TMP_FontAsset : Object
     {
         /// <summary>The asset new components get, shared by all of them as in the engine.</summary>
-        internal static readonly TMP_FontAsset Default = new TMP_FontAsset(new Font("LiberationSans SDF"));
+        internal static readonly TMP_FontAsset Default = new TMP_FontAsset(new Font("LiberationSans"));
 
         private readonly Font _source;
         private readonly HashSet<char> _characters = new HashSet<char>();
