@@ -140,9 +140,10 @@ namespace GokuVegetaZhCN.Tests
         [Fact]
         public void Export_UpdateWritesUntranslatedAfter20Seconds_OnDestroyWritesAgain()
         {
-            using (Host host = new Host("[Debug]\nLogUntranslated = true\n"))
+            using (Host host = new Host("[Debug]\nLogUntranslated = true\n", "Final Flash Max\tFinal Flash MAX\n"))
             {
                 Host.Game("Nothing translates this line");
+                new GameObject("Text").AddComponent<Text>().text = Host.Game("Final Flash Max");
                 host.Frames(20);
                 Assert.False(File.Exists(Plugin.DumpPath));
                 host.Frames(1);

@@ -311,6 +311,9 @@ namespace GokuVegetaZhCN.Patches
             // becomes the only entry.
             if (Cache.Count >= CacheLimit) Cache.Clear();
             Cache[value] = translated;
+            // The translation maps to itself, so when it is set on a text component later it is
+            // neither translated again nor noted as missing.
+            Cache[translated] = translated;
             // The reference check is a fast path for misses, where Translate returns the same
             // instance; the ordinal check catches equal text in a new string.
             if (ReferenceEquals(translated, value) ||
