@@ -54,7 +54,7 @@ namespace GokuVegetaZhCN.Patches
                 nameof(LanguagePostfix), "RoR2.Language.GetString");
 
             // 文本层兜底：未经过本地化表的 UGUI / TMP 文本也会通过 set_text 写入。
-            PatchMethod(harmony, typeof(Text), "set_text", new[] { typeof(string) },
+            PatchPrefix(harmony, typeof(Text), "set_text", new[] { typeof(string) },
                 nameof(TextPrefix), "UnityEngine.UI.Text.set_text");
 
             // 组件启用时补刷一次：预先写进组件的文本不会经过 set_text。
@@ -62,12 +62,12 @@ namespace GokuVegetaZhCN.Patches
                 nameof(TextOnEnablePostfix), "UnityEngine.UI.Text.OnEnable");
 
             // Hooks the base TMP_Text property, which covers subclasses that inherit its setter.
-            PatchMethod(harmony, typeof(TMP_Text), "set_text", new[] { typeof(string) },
+            PatchPrefix(harmony, typeof(TMP_Text), "set_text", new[] { typeof(string) },
                 nameof(TmpPrefix), "TMPro.TMP_Text.set_text");
 
             // 另外直接挂钩基类 TMP_Text.SetText(string, bool)，
             // 让不经过 set_text 的 TMP 文本写入也会经过翻译。
-            PatchMethod(harmony, typeof(TMP_Text), "SetText", new[] { typeof(string), typeof(bool) },
+            PatchPrefix(harmony, typeof(TMP_Text), "SetText", new[] { typeof(string), typeof(bool) },
                 nameof(TmpSetTextPrefix), "TMPro.TMP_Text.SetText(string,bool)");
 
             // TMP 组件启用时再过一遍，补上未经 set_text 的静态文本。
@@ -92,7 +92,7 @@ namespace GokuVegetaZhCN.Patches
                 // this from targeting the base TMP_Text.set_text that is already patched above.
                 if (own != null && own.DeclaringType == tmpGui)
                 {
-                    PatchMethod(harmony, tmpGui, "set_text", new[] { typeof(string) },
+                    PatchPrefix(harmony, tmpGui, "set_text", new[] { typeof(string) },
                         nameof(TmpPrefix), "TMPro.TextMeshProUGUI.set_text");
                 }
             }
@@ -113,8 +113,8 @@ namespace GokuVegetaZhCN.Patches
                     return;
                 }
 
-                MethodInfo post = AccessTools.Method(typeof(Patches), postfixName);
-                if (post == null)
+                MethodInfo postfix = AccessTools.Method(typeof(Patches), postfixName);
+                if (postfix == null)
                 {
                     Plugin.Log?.LogWarning("[GVZhCN] 未找到补丁方法: " + postfixName);
                     return;
@@ -122,7 +122,7 @@ namespace GokuVegetaZhCN.Patches
 
                 // A postfix runs after the original and, through ref __result, can replace its
                 // return value.
-                harmony.Patch(original, postfix: new HarmonyMethod(post));
+                harmony.Patch(original, postfix: new HarmonyMethod(postfix));
                 Plugin.Log?.LogInfo("[GVZhCN] 已挂钩 " + displayName);
             }
             catch (Exception ex)
@@ -131,7 +131,7 @@ namespace GokuVegetaZhCN.Patches
             }
         }
 
-        private static void PatchMethod(Harmony harmony, Type type, string methodName, Type[] args,
+        private static void PatchPrefix(Harmony harmony, Type type, string methodName, Type[] args,
             string prefixName, string displayName)
         {
             try
