@@ -253,15 +253,15 @@ namespace GokuVegetaZhCN
         // 逐条规则过一遍一次输入，返回最终输出。用于 Translate 的逐遍迭代。
         private static string ApplyRulesOnce(string input)
         {
-            string best = input;
+            string output = input;
             for (int i = 0; i < Rules.Count; i++)
             {
                 RegexRule rule = Rules[i];
                 // IsMatch first avoids building a new string for rules that do not apply.
-                if (!rule.Regex.IsMatch(best)) continue;
-                best = rule.Regex.Replace(best, rule.Replacement);
+                if (!rule.Regex.IsMatch(output)) continue;
+                output = rule.Regex.Replace(output, rule.Replacement);
             }
-            return best;
+            return output;
         }
 
         // 未命中时把原文记入缺失清单（可选导出）。
